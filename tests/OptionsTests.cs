@@ -15,12 +15,15 @@ public class OptionsTests
         [DatabaseDriver.MariaDb] = options => options.IsMariaDb()
     };
 
+    // Providers keep the connection unparsed until they connect, so one serves every builder.
+    private const string Connection = "Data Source=test";
+
     private static readonly Dictionary<DatabaseDriver, Func<DbContextOptionsBuilder, DbContextOptionsBuilder>> UseCalls = new()
     {
-        [DatabaseDriver.PostgreSql] = options => options.UsePostgreSql("Host=127.0.0.1;Database=test"),
-        [DatabaseDriver.Sqlite] = options => options.UseSqliteDatabase("Data Source=test.db"),
-        [DatabaseDriver.SqlServer] = options => options.UseSqlServerDatabase("Server=127.0.0.1;Database=test"),
-        [DatabaseDriver.InMemory] = options => options.UseMemoryDatabase("test")
+        [DatabaseDriver.PostgreSql] = options => options.UsePostgreSql(Connection),
+        [DatabaseDriver.Sqlite] = options => options.UseSqliteDatabase(Connection),
+        [DatabaseDriver.SqlServer] = options => options.UseSqlServerDatabase(Connection),
+        [DatabaseDriver.InMemory] = options => options.UseMemoryDatabase(Connection)
     };
 
     private static string ConnectionOf(DbContextOptionsBuilder options)
@@ -29,13 +32,13 @@ public class OptionsTests
     }
 
     [Theory]
-    [InlineData(DatabaseDriver.PostgreSql, "Host=127.0.0.1;Database=test")]
-    [InlineData(DatabaseDriver.Sqlite, "Data Source=test.db")]
-    [InlineData(DatabaseDriver.SqlServer, "Server=127.0.0.1;Database=test")]
-    [InlineData(DatabaseDriver.InMemory, "test")]
-    public void EachBuilderIsConfiguredForItsOwnDriverAlone(DatabaseDriver driver, string connection)
+    [InlineData(DatabaseDriver.PostgreSql)]
+    [InlineData(DatabaseDriver.Sqlite)]
+    [InlineData(DatabaseDriver.SqlServer)]
+    [InlineData(DatabaseDriver.InMemory)]
+    public void EachBuilderIsConfiguredForItsOwnDriverAlone(DatabaseDriver driver)
     {
-        var byName = new DbContextOptionsBuilder().UseDatabase(driver.GetDriverName(), connection);
+        var byName = new DbContextOptionsBuilder().UseDatabase(driver.GetDriverName(), Connection);
         var byCall = UseCalls[driver](new DbContextOptionsBuilder());
 
         foreach (var options in new[] { byName, byCall })
